@@ -15,7 +15,7 @@ namespace RALNERA
 {
     public static class LogReporter
     {
-        private const string SERVER_URL = "https://server.example/vx/log/upload_log.php";
+        private static readonly string SERVER_URL = System.Configuration.ConfigurationManager.AppSettings["LogUploadUrl"] ?? "https://server.example/vx/log/upload_log.php";
         private const string QueueDirectoryName = "pending_logs";
         private static readonly HttpClient client = new HttpClient
         {

@@ -33,7 +33,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using RALNERA;
-using RALNERA.AI;
 using Window = System.Windows.Window;
 
 namespace RALNERA
@@ -265,17 +264,15 @@ namespace RALNERA
             // so that missing rights do not stop startup.
             try { FireWallManage.NetFwAddApps("学籍拍照助手", Process.GetCurrentProcess().MainModule.FileName); } catch { }
 
-
-
-
-
-
+            StartLicenseCheck();
 
             new Crypto();
 
-
-
-
+            videoShow = new VideoShow(this);
+            videoShow.InitUsbCameraAsync();
+            updateUIProcess();
+            soundShow = new SoundShow();
+            ud = new Update(this, true);
 
             // Auto-sync fires every 5 seconds from construction on, independent of whether a
             // roster is loaded.
@@ -404,6 +401,7 @@ namespace RALNERA
             else
             {
                 Directory.CreateDirectory(path);
+                new DoExcel().exportStudentImportTemplate(null, path + "数据模板.xlsx", null);
             }
 
             dialog.Filter = "Excel文件(*.xls;*.xlsx)|*.xls;*.xlsx|所有文件|*.*";

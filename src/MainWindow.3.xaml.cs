@@ -35,8 +35,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using RALNERA.Data;
-using RALNERA.Data.Models;
 
 namespace RALNERA
 {
@@ -284,7 +282,7 @@ namespace RALNERA
                 // in the view and not in students.
                 currentIndex = listView.SelectedIndex;
                 UpdateHomeTipsText();
-                speakVoice();
+                speakVoice(false);
 
                 updateThumbnailImageSoruce(selectedStudent);
                 if (GuideRuntime.IsGuideMode)

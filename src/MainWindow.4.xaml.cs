@@ -24,7 +24,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using FlashCap;
 using Newtonsoft.Json;
-using RALNERA.services;
 using Microsoft.Win32;
 using System.Windows.Threading;
 
@@ -179,7 +178,7 @@ namespace RALNERA
 
         private void ShowGuidePrivacyConsentDialog()
         {
-            var privacyDialog = new PrivacyPolicyDialog(isConsentMode: true);
+            var privacyDialog = new PrivacyPolicyDialog(requireConsent: true);
             privacyDialog.Owner = this;
             privacyDialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             privacyDialog.Show();
@@ -983,6 +982,7 @@ namespace RALNERA
             else
             {
                 Directory.CreateDirectory(templePath);
+                new DoExcel().exportStudentImportTemplate(null, Path.Combine(templePath, "数据模板.xlsx"), null);
                 Process.Start(AppDomain.CurrentDomain.BaseDirectory + "DataTemple");
             }
         }

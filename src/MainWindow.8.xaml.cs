@@ -16,13 +16,11 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using RALNERA.Controls;
-using RALNERA.License;
-using static RALNERA.License.LicenseManager;
+using static RALNERA.LicenseManager;
 using static RALNERA.MsgBox;
 using File = System.IO.File;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using file = RALNERA.fo;
 
 namespace RALNERA
 {
@@ -70,7 +68,7 @@ namespace RALNERA
             // Reads the saved option as a string and accepts only the exact texts "0" to "12". A
             // missing, blank or unrecognised value gives 0, so the result is always a valid index
             // for getPhotoMaxCompressSize.
-            switch (file.getDataFromConfig("photoSizeSelect"))
+            switch (fo.getDataFromConfig("photoSizeSelect"))
             {
                 case "0": return 0;
                 case "1": return 1;
@@ -464,7 +462,7 @@ namespace RALNERA
             if (cropPhotoPath != "")
             {
                 // 按预览区域与原图的比例，把裁剪框映射回原图坐标并限制在图像范围内
-                var image = file.compressImage(cropPhotoPath, 1600, 1600);
+                var image = fo.compressImage(cropPhotoPath, 1600, 1600);
                 var previewRect = GetPreviewImageRect();
                 // One scale, taken from the widths, is used for both axes. For example, a bitmap
                 // 1200 wide shown 400 wide gives a scale of 3, so a box 50 units from the
@@ -485,7 +483,7 @@ namespace RALNERA
                 if (y + h > image.Height) h = image.Height - y;
                 Rectangle rec = new Rectangle(x, y, w, h);
                 Bitmap bmpCut = image.Clone(rec, image.PixelFormat);
-                string saveFileName = file.getPictureAdress(student, crypto);
+                string saveFileName = fo.getPictureAdress(student, crypto);
                 // 先记下旧照片路径，交给 updatePhotoShow 处理
                 string previousPhotoPath = (student.studentState && File.Exists(student.photoPath))
                                             ? student.photoPath
@@ -521,6 +519,10 @@ namespace RALNERA
             if (GuideRuntime.IsGuideMode)
                 return;
             InviteCodeOverlay.TryInjectOverlay(this);
+            EnsureStartupPrivacyConsent();
+            // A project opened from the command line is already loading, so nothing is recovered.
+            if (!_isLaunchedFromFile)
+                RecoverLastSessionOnStartup();
         }
 
 

@@ -20,7 +20,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Linq;
-using RALNERA.FaceDetector;
 using Microsoft.Win32;
 using FlashCap;
 using CSCore.SoundOut;
@@ -115,7 +114,7 @@ namespace RALNERA
         public bool _isMoveMode = false;
 
         //手动裁剪拖拽状态
-        private enum CropDragMode { None, Draw, Move, NE, NW, SE, SW }
+        private enum CropDragMode { None, Draw, Move, NE, NW, SE, SW, TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
         private const double CropMinLongSide = 100;
         private CropDragMode _cropDragMode = CropDragMode.None;
         private Point _cropDragStartPoint;
@@ -366,7 +365,7 @@ namespace RALNERA
                 return true;
             }
 
-            var dialog = new PrivacyPolicyDialog(requireAcceptance: true)
+            var dialog = new PrivacyPolicyDialog(requireConsent: true)
             {
                 Owner = this
             };

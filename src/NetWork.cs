@@ -26,7 +26,7 @@ namespace RALNERA
 
         // 激活、支付、更新、配置接口基础地址。
         // AI大数据地址由 /info/get_ai_node.php 动态替换。
-        public static string baseServer = "https://photo-service.example/vx";
+        public static string baseServer = System.Configuration.ConfigurationManager.AppSettings["PhotoServiceBaseUrl"] ?? "https://photo-service.example/vx";
         private string[] servers = new string[] { baseServer };
 
         private Crypto crypto = new Crypto();

@@ -21,7 +21,6 @@ namespace RALNERA
     using System.Windows.Media;
     using System.Windows.Media.Animation;
     using System.Windows.Media.Imaging;
-    using RALNERA.Properties;
 
     public partial class PaperPhoto : UserControl
     {

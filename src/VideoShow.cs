@@ -28,6 +28,7 @@ using System.Drawing.Imaging;
 using FlashCap;
 using Size = System.Drawing.Size;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
+using PixelFormats = System.Windows.Media.PixelFormats;
 
 namespace RALNERA
 {

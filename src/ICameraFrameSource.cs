@@ -1,0 +1,16 @@
+using System;
+using System.Threading.Tasks;
+
+namespace RALNERA
+{
+    /// <summary>
+    /// A camera that VideoShow reads frames from; FlashCapCameraSource is the one implementation.
+    /// </summary>
+    internal interface ICameraFrameSource : IDisposable
+    {
+        bool IsOpened { get; }
+        DrawingSize? CurrentFrameSize { get; }
+        bool TryReadFrame(byte[] dstBuffer, int timeoutMs, out int width, out int height);
+        Task DisposeSafelyAsync();
+    }
+}
