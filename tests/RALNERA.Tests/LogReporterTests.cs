@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -10,20 +11,31 @@ namespace RALNERA.Tests
         public class Probe : MarshalByRefObject
         {
             public void Report(string source) => LogReporter.ReportHandled(source, "导出失败", new InvalidOperationException("磁盘已满"));
+
+            public void Flush() => LogReporter.FlushPendingInBackground();
         }
 
+        /// <summary>
+        /// Mono cannot load the settings that record the privacy consent, so the consent reads as
+        /// not given here: the report must stay queued on disk and never reach the log server.
+        /// </summary>
         [Fact]
-        public void HandledErrorReachesLogServer()
+        public void ReportWithoutPrivacyConsentStaysQueuedAndIsNotSent()
         {
             using (var standIn = new StandIn())
             {
+                var probe = standIn.Create<Probe>();
                 string source = "Test_" + Guid.NewGuid().ToString("N");
-                standIn.Create<Probe>().Report(source);
 
-                for (int i = 0; i < 100 && !standIn.Server.LogReports.Any(r => (string)r["Source"] == source); i++) Thread.Sleep(100);
-                var report = standIn.Server.LogReports.Single(r => (string)r["Source"] == source);
-                Assert.True((bool)report["Handled"]);
-                Assert.Equal("System.InvalidOperationException", (string)report["ExceptionType"]);
+                probe.Report(source);
+                probe.Flush();
+                Thread.Sleep(500);
+
+                string pending = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "学籍拍照助手", "pending_logs");
+                string queued = Directory.GetFiles(pending, "*.json").Single(f => File.ReadAllText(f).Contains(source));
+                Assert.Contains("System.InvalidOperationException", File.ReadAllText(queued));
+                Assert.DoesNotContain(standIn.Server.LogReports, r => (string)r["Source"] == source);
+                File.Delete(queued);
             }
         }
     }

@@ -15,7 +15,6 @@ namespace RALNERA.Tests
                 return new[]
                 {
                     ApiConfig.BaseUrl,
-                    (string)typeof(ApiConfig).Assembly.GetType("RALNERA.NetWork").GetField("baseServer").GetValue(null),
                     (string)typeof(LogReporter).GetField("SERVER_URL", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)
                 };
             }
@@ -40,7 +39,7 @@ namespace RALNERA.Tests
         public void ShippedConfigPointsServersAtLocalStandInAndMissingKeysKeepConstants()
         {
             Assert.Equal(
-                new[] { "http://127.0.0.1:5080/sync/", "http://127.0.0.1:5080/vx", "http://127.0.0.1:5080/vx/log/upload_log.php" },
+                new[] { "http://127.0.0.1:5080/sync/", "http://127.0.0.1:5080/vx/log/upload_log.php" },
                 ReadWith(Path.Combine(TestDir, "RALNERA.exe.config")));
 
             string emptyConfig = Path.GetTempFileName();
@@ -48,7 +47,7 @@ namespace RALNERA.Tests
             {
                 File.WriteAllText(emptyConfig, "<configuration />");
                 Assert.Equal(
-                    new[] { "https://sync.example/api/", "https://photo-service.example/vx", "https://server.example/vx/log/upload_log.php" },
+                    new[] { "https://sync.example/api/", "https://server.example/vx/log/upload_log.php" },
                     ReadWith(emptyConfig));
             }
             finally
