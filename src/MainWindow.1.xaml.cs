@@ -235,6 +235,16 @@ namespace RALNERA
         }
 
         /// <summary>
+        /// 申请发票: the licence window opened on its invoice form.
+        /// </summary>
+        private void onAplayBillMenuClick(object sender, RoutedEventArgs e)
+        {
+            Active activeWindow = new Active(this) { Owner = this };
+            activeWindow.aplayBill();
+            activeWindow.ShowDialog();
+        }
+
+        /// <summary>
         /// 批量删除：选择范围，再确认一次，然后执行所选的删除。
         /// </summary>
         private async void onBulkDeleteClick(object sender, RoutedEventArgs e)
