@@ -39,7 +39,7 @@ namespace RALNERA.Tests
         public void ShippedConfigPointsServersAtLocalStandInAndMissingKeysKeepConstants()
         {
             Assert.Equal(
-                new[] { "http://127.0.0.1:5080/sync/", "http://127.0.0.1:5080/vx/log/upload_log.php" },
+                new[] { "http://127.0.0.1:5080/api/", "http://127.0.0.1:5080/vx/log/upload_log.php" },
                 ReadWith(Path.Combine(TestDir, "RALNERA.exe.config")));
 
             string emptyConfig = Path.GetTempFileName();
