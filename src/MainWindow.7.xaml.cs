@@ -1038,7 +1038,7 @@ namespace RALNERA
         /// </summary>
         private System.Drawing.Bitmap GenerateLinkQRCode(string projectId)
         {
-            string url = $"https://mobile.example/vx/app/?p={projectId}";
+            string url = $"{System.Configuration.ConfigurationManager.AppSettings["MobilePageUrl"] ?? "https://mobile.example/vx/app/"}?p={projectId}";
             using (QRCoder.QRCodeGenerator qrGenerator = new QRCoder.QRCodeGenerator())
             using (QRCoder.QRCode qrCode = new QRCoder.QRCode(qrGenerator.CreateQrCode(url, QRCoder.QRCodeGenerator.ECCLevel.M)))
             {

@@ -1,11 +1,13 @@
 // Stand-in for the program's remote servers; this file is the sync server (ApiConfig.BaseUrl,
 // called by SyncManager, DownloadOnlySyncService and MainWindow through NetworkService). It keeps
-// each project's student rows (the ServerDto fields), photos and photo-size config in memory.
+// each project's student rows (the ServerDto fields), photos and photo-size config in memory,
+// and serves the phone's upload page that the desktop's QR code opens (app/?p=project).
 // Every POST answers JSON {"success":bool,"code":int,"message":string,...}, with code 200 on
 // success; a bad request answers HTTP 400 with success false.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
@@ -66,6 +68,7 @@ namespace RALNERA.StandIn
             _routes["sync_save_config.php"] = SaveConfig;
             _routes["reset_project.php"] = ResetProject;
             _routes["sync_upload_student.php"] = UploadStudent;
+            _routes["app/"] = MobilePage;
         }
 
         private static Reply Ok(string message, object extra = null)
@@ -226,6 +229,38 @@ namespace RALNERA.StandIn
                 md5_matches_posted = posted.Length == 0 || string.Equals(posted, md5, StringComparison.OrdinalIgnoreCase)
             });
         }
+
+        /// <summary>
+        /// The phone's page that the desktop's QR code opens (app/?p=project): one multipart form per
+        /// saved student, posting the photo and the row's fields to sync_upload_student.php.
+        /// </summary>
+        private Reply MobilePage(Request request)
+        {
+            string projectId = request.Field("p");
+            List<SyncRow> rows = GetSyncRows(projectId);
+            if (rows.Count == 0) return Page("<p>没有找到这个项目的学生（p=" + WebUtility.HtmlEncode(projectId) + "）。</p>");
+            var html = new StringBuilder("<h3>手机采集照片</h3>");
+            foreach (SyncRow row in rows.OrderBy(r => r.class_name).ThenBy(r => r.class_no))
+            {
+                html.Append("<form method=\"post\" enctype=\"multipart/form-data\" action=\"/api/sync_upload_student.php\"><p>")
+                    .Append(WebUtility.HtmlEncode(row.class_name + " " + row.class_no + " " + row.student_name))
+                    .Append(row.status == 1 ? "（已有照片）" : "").Append("</p>");
+                var fields = new[]
+                {
+                    new[] { "project_uuid", projectId }, new[] { "uuid", row.uuid }, new[] { "school_code", row.school_code },
+                    new[] { "class_name", row.class_name }, new[] { "class_no", row.class_no }, new[] { "student_name", row.student_name },
+                    new[] { "photo_name1", row.photo_name1 }, new[] { "photo_name2", row.photo_name2 }
+                };
+                foreach (string[] field in fields.Where(f => f[1] != null))
+                    html.Append("<input type=\"hidden\" name=\"").Append(field[0]).Append("\" value=\"").Append(WebUtility.HtmlEncode(field[1])).Append("\">");
+                html.Append("<input type=\"file\" name=\"file\" accept=\"image/*\"> <button type=\"submit\">上传</button></form>");
+            }
+            return Page(html.ToString());
+        }
+
+        private static Reply Page(string body) => Reply.Bytes(Encoding.UTF8.GetBytes(
+            "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width\"><title>手机采集</title></head><body>"
+            + body + "</body></html>"), "text/html; charset=utf-8");
 
         private Reply GetSyncPhoto(string projectId, string uuid)
         {
