@@ -436,7 +436,9 @@ namespace RALNERA
                     if (cachePaths.Count == 0)
                     {
                         // 所有缓存均无效 → 使用默认免费版
-                        return LocalLicenseProfile.Default();
+                        var profile = LocalLicenseProfile.Default();
+                        profile.SnCode = _crypto.getSNCode();
+                        return profile;
                     }
 
                     return cachePaths.OrderByDescending(p => p.DateStr).ThenBy(p => p.RemainingQuota).First();

@@ -125,17 +125,11 @@ namespace RALNERA
         }
 
         /// <summary>
-        /// Asks the AI server whether it is online; without AI network consent it counts as
-        /// offline and nothing is sent.
+        /// Asks the AI server whether it is online. No student data is sent, so no consent is
+        /// needed here; uploads ask for it themselves.
         /// </summary>
         public async Task<bool> RefreshAiServerStateAsync()
         {
-            if (!HasAiNetworkConsent())
-            {
-                isAIServerOnline = false;
-                return false;
-            }
-
             try
             {
                 isAIServerOnline = await new NetWork().IsAIserverOnlineAsync();
