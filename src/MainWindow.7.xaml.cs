@@ -122,6 +122,7 @@ namespace RALNERA
             // student's class, so RefreshListView is sure to include the edited record even when
             // its class or name changed.
             currentSearchText = "";
+            if (AllStudnetsTab != null) AllStudnetsTab.IsChecked = true;
             currentStatusFilter = "全部学生";
             if (ClassFilterBox != null)
             {
