@@ -210,11 +210,14 @@ namespace RALNERA
 
         private void getAIPrivewResult(object sender, RunWorkerCompletedEventArgs e)
         {
-            // If the JSON upload failed and an output view exists, the handler returns before
-            // touching the window, so isAiPreviewRuning and the preview flags keep their current
-            // values; without an output view it goes on and records the result.
+            // If the JSON upload failed and an output view exists, the handler only clears
+            // isAiPreviewRuning and hides the loading indicator before returning, so the other
+            // preview flags keep their current values; without an output view it goes on and
+            // records the result.
             if (!isJosnUpload && this.imageOutput != null) // Ensure isJosnUpload prevents premature UI updates
             {
+                window.isAiPreviewRuning = false;
+                imageOutput.LoadingClip.Visibility = System.Windows.Visibility.Hidden;
                 if (GuideRuntime.IsGuideMode)
                 {
                     this.window.SetGuideAutomationState("Error:AiPreviewFailed;Reason=JsonUpload");
