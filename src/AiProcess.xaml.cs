@@ -386,6 +386,12 @@ namespace RALNERA
                     return;
                 }
 
+                // Cancel was pressed during the upload; the window is already closed.
+                if (!this.isContinueGetClipCountPersent)
+                {
+                    return;
+                }
+
                 //发送抠图请求
                 this.progressTip.Text = "（2/2）AI服务器数据初始化中，请稍等 ...";
                 this.progressBar.Value = 0d;
