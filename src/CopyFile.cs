@@ -55,6 +55,7 @@ namespace RALNERA
         /// Set on the UI thread by onCancelUpload and read by the worker after each student.
         /// </summary>
         public bool isCopyFileCancel = false;
+        private bool isPhotoCopyFailed = false;
         /// <summary>
         /// Default value; the full constructor replaces it with the suffix from FileOperate, and it
         /// is only used when building fallback file names.
@@ -120,10 +121,10 @@ namespace RALNERA
         }
         private void showDoworkResult(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Closes the dialog and marks completion whether the loop finished or returned early
-            // after a cancel.
+            // Closes the dialog and marks completion unless the export was cancelled; an export
+            // that stopped on an error is completed without a pass, so the caller asks for a retry.
             this.Close();
-            window.isPhotoCopyCompleted = true;
+            window.isPhotoCopyCompleted = !isCopyFileCancel;
         }
         private void onCancelUpload(object sender, RoutedEventArgs e)
         {
@@ -147,6 +148,7 @@ namespace RALNERA
             int allStuDentsNumber = imageOutput.getHavePhotoedStudentsNumber(students);
             int havePhotoedNumber = 0;
             this.CompletedExportPhotoCount = 0;
+            isPhotoCopyFailed = false;
             char[] invalidChars = new char[] { '\\', '/', ':', '*', '?', '"', '<', '>', '|' };
             //将照片及信息表copy到所选目录
             for (int i = 0; i < students.Count; i++)
@@ -172,6 +174,7 @@ namespace RALNERA
                     //需要确认photoAdress不为空，且文件实际存在，否则跳过图片。
                     if (String.IsNullOrEmpty(photoAdress) || !System.IO.File.Exists(photoAdress))
                     {
+                        if (isCopyFileCancel) return;
                         continue;
                     }
                     // Counting after the existence check means the running number follows the
@@ -274,7 +277,7 @@ namespace RALNERA
 
             // isPass360 becomes true only when every expected photo was exported; a single skipped
             // student leaves it false.
-            if (havePhotoedNumber == allStuDentsNumber)
+            if (havePhotoedNumber == allStuDentsNumber && !isPhotoCopyFailed)
             {
                 imageOutput.isPass360 = true;
             }
@@ -297,6 +300,7 @@ namespace RALNERA
             }
             else
             {
+                foreach (char c in Path.GetInvalidFileNameChars()) myClass = myClass.Replace(c, '-');
                 target += "\\" + myClass;
             }
 
@@ -315,6 +319,7 @@ namespace RALNERA
                 // Any failure skips this photo without writing a file and resets the next photo's
                 // starting quality to 95.
                 compressGrade = 95;
+                isPhotoCopyFailed = true;
             }
         }
         //尺寸调整后的图片文件保存
@@ -337,9 +342,13 @@ namespace RALNERA
             long adc_minSize = adc_maxSize - 5;
 
             Bitmap sizeAdjustedImage = adjustImageSize(imageMd5Adress, width, height);
-            // An unreadable source writes nothing and returns the incoming quality unchanged.
+            // An unreadable source writes nothing, marks the export as failed and returns the
+            // incoming quality unchanged.
             if (sizeAdjustedImage == null)
+            {
+                isPhotoCopyFailed = true;
                 return compressionGrade;
+            }
             using (sizeAdjustedImage)
             using (Bitmap watermarkedImage = WatermarkProcessor.ProcessStudentPhoto(sizeAdjustedImage, student, applyTrialPreviewWatermark)) // 水印后处理
             {
@@ -475,6 +484,7 @@ namespace RALNERA
                 catch (Exception e)
                 {
                     Console.WriteLine("保存图片IO异常: " + e.Message);
+                    isPhotoCopyFailed = true;
                     return compressionGrade;
                 }
             }
