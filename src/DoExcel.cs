@@ -36,6 +36,11 @@ namespace RALNERA
         /// </summary>
         private static readonly object SaveFileLock = new object();
         /// <summary>
+        /// Set under SaveFileLock just before CreateStudentWorkbook and cleared by it, so only that
+        /// one workbook is built in the .xls format.
+        /// </summary>
+        private static bool createXlsWorkbook;
+        /// <summary>
         /// Case-insensitive, so ".XLSX" matches. It decides both which extension a save keeps and
         /// which files pruning counts and may delete.
         /// </summary>
@@ -179,14 +184,15 @@ namespace RALNERA
         /// <summary>
         /// Builds the seven-column project sheet, with the header in row 0 and one row per student
         /// from row 1. A null collection produces a header-only sheet, and a null student produces
-        /// a row of empty strings. The workbook is always XSSF (xlsx format) whatever extension the
-        /// target has. With protectUuidColumn, data cells get explicit locked/unlocked styles and
+        /// a row of empty strings. The workbook is XSSF (xlsx format) unless createXlsWorkbook was
+        /// set, in which case it is HSSF (.xls format). With protectUuidColumn, data cells get explicit locked/unlocked styles and
         /// the sheet is protected so only the UUID column is read-only.
         /// </summary>
         private static IWorkbook CreateStudentWorkbook(ObservableCollection<Student> students, string projectId, bool protectUuidColumn = false)
         {
             ObservableCollection<Student> sourceStudents = students ?? new ObservableCollection<Student>();
-            IWorkbook workbook = new XSSFWorkbook();
+            IWorkbook workbook = createXlsWorkbook ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
+            createXlsWorkbook = false;
             // A null projectId falls back to a fixed default sheet name; any other value is used
             // as given.
             ISheet sheet = workbook.CreateSheet(projectId ?? "学生数据");
@@ -785,20 +791,22 @@ namespace RALNERA
                     EnsureDirectoryExists(appDataBackupDirectory);
 
                     // Falls back to a new timestamped file when there is no configured path, the
-                    // file no longer exists, or the path points into either backup folder. Because
-                    // the fallback file itself lies in the AppData backup folder, the next call
-                    // meets this condition again and creates another new file.
+                    // file no longer exists, or the path points into either backup folder. A
+                    // fallback file recorded as the last primary in the AppData backup folder is
+                    // reused by the next call instead of creating another new file.
                     if (string.IsNullOrEmpty(configredPath) || !File.Exists(configredPath) ||
-                        IsPathUnderDirectory(configredPath, appDataBackupDirectory) ||
+                        (IsPathUnderDirectory(configredPath, appDataBackupDirectory) &&
+                            !string.Equals(configredPath, FileOperate.ReadConfigValue("LastProjectPrimaryPath"), StringComparison.OrdinalIgnoreCase)) ||
                         IsPathUnderDirectory(configredPath, rootBackupDirectory))
                     {
                         configredPath = CreateTimestampedFilePath(appDataBackupDirectory, ".xlsx");
                     }
 
                     // Taken from the chosen primary path, so backups share its extension; the
-                    // content is still xlsx-format whatever the extension.
+                    // content is .xls-format for an .xls path and xlsx-format otherwise.
                     string saveExtension = GetProjectFileExtension(configredPath);
                     string saveBatchId = CreateSaveBatchId();
+                    createXlsWorkbook = string.Equals(saveExtension, ".xls", StringComparison.OrdinalIgnoreCase);
                     IWorkbook workbook = CreateStudentWorkbook(students, projectId, false);
 
                     // The primary is written before any backup is taken, so each backup copies the
@@ -1059,6 +1067,7 @@ namespace RALNERA
                 {
                     // A null or empty projectID gives the sheet name "StudentData" here, while
                     // saveAllStudentData leaves a null id to CreateStudentWorkbook's own default.
+                    createXlsWorkbook = string.Equals(Path.GetExtension(targetPath), ".xls", StringComparison.OrdinalIgnoreCase);
                     IWorkbook workbook = CreateStudentWorkbook(students, string.IsNullOrEmpty(projectID) ? "StudentData" : projectID, false);
                     WriteWorkbookAtomically(workbook, targetPath);
 
