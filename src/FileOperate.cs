@@ -193,9 +193,10 @@ namespace RALNERA
             }
             catch (Exception ex)
             {
-                // Errors are only logged; the caller gets no return value and cannot tell that the
-                // photo was not written.
+                // Errors are logged and rethrown so the caller can tell that the photo was not
+                // written.
                 Console.WriteLine("保存图片失败: " + ex.Message);
+                throw;
             }
         }
 

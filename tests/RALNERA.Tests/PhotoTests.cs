@@ -60,6 +60,17 @@ namespace RALNERA.Tests
         }
 
         [Fact]
+        public void PhotoThatCannotBeWrittenIsReportedToTheCaller()
+        {
+            string notAFolder = Path.GetTempFileName();
+            using (var bitmap = new Bitmap(40, 20))
+            {
+                Assert.ThrowsAny<IOException>(() => new FileOperate().savePicture(Path.Combine(notAFolder, "photo.jpg"), bitmap));
+            }
+            File.Delete(notAFolder);
+        }
+
+        [Fact]
         public void LicenceRecordOpensOnlyWithItsMachineKey()
         {
             var crypto = new Crypto();
