@@ -50,7 +50,7 @@ namespace RALNERA
             bool bAdd = false;
             foreach (INetFwOpenPort port1 in netFwMgr.LocalPolicy.CurrentProfile.GloballyOpenPorts)
             {
-                if (netFwOpenPort == port1)
+                if (netFwOpenPort.Port == port1.Port && netFwOpenPort.Protocol == port1.Protocol)
                 {
                     bAdd = true;
                     break;
@@ -88,7 +88,7 @@ namespace RALNERA
             bool bAdd = false;
             foreach (NetFwTypeLib.INetFwAuthorizedApplication app in netFwMgr.LocalPolicy.CurrentProfile.AuthorizedApplications)
             {
-                if (netFwAuthApp == app)
+                if (string.Equals(netFwAuthApp.ProcessImageFileName, app.ProcessImageFileName, StringComparison.OrdinalIgnoreCase))
                 {
                     bAdd = true;
                     break;
