@@ -136,7 +136,15 @@ namespace RALNERA
             // 立即启动采集 — 不要等待视频稳定，
             // FlashCap 的第一帧回调可能在很短时间内就到达，
             // 若此时未启动则 OnPixelBufferArrived 不会被调用。
-            await device.StartAsync();
+            try
+            {
+                await device.StartAsync();
+            }
+            catch
+            {
+                await source.DisposeSafelyAsync();
+                throw;
+            }
 
             return source;
         }
