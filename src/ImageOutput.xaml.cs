@@ -215,7 +215,7 @@ namespace RALNERA
 
                 }
                 
-                if (!GuideRuntime.IsGuideMode)
+                if (GuideRuntime.IsGuideMode)
                 {
                     PrepareGuidePreviewCache();
                 }
@@ -1473,12 +1473,14 @@ namespace RALNERA
                             using (var compressedOriginalBitmap = fo.compressImage(originalBitmap, 1600, 1600))
                             {
                                 // 执行背景颜色图片合成
-                                Bitmap processedBitmap = getPhotoWithBackGround(compressedOriginalBitmap, bgColor);
-                                var source = videoShow.BitmapToImageSource(processedBitmap);
-                                // A frozen BitmapImage can be used on the UI thread even though it
-                                // was created on the thread pool.
-                                if (source.CanFreeze) source.Freeze();
-                                return source;
+                                using (Bitmap processedBitmap = getPhotoWithBackGround(compressedOriginalBitmap, bgColor))
+                                {
+                                    var source = videoShow.BitmapToImageSource(processedBitmap);
+                                    // A frozen BitmapImage can be used on the UI thread even though it
+                                    // was created on the thread pool.
+                                    if (source.CanFreeze) source.Freeze();
+                                    return source;
+                                }
                             }
                         });
 
