@@ -179,7 +179,7 @@ namespace RALNERA
         /// Picks the guide-mode model or the regular settings model and copies it into fields and
         /// controls. Setting IsChecked on the unit radio buttons does not raise their Click
         /// handlers, so no unit conversion runs here; the stored numbers are shown as they are,
-        /// rounded to whole numbers by getSuitaleDecimalforTextBox.
+        /// without rounding.
         /// </summary>
         private void LoadConfigFromJson()
         {
@@ -205,8 +205,8 @@ namespace RALNERA
 
             if (ImageResolution != null) ImageResolution.SelectedIndex = imageResolutionSelectedIndex;
             if (PhotoSizeSelect != null) PhotoSizeSelect.SelectedIndex = model.MaxSizeIndex;
-            if (inputWidth != null) inputWidth.Text = getSuitaleDecimalforTextBox(currentWidth);
-            if (inputHeight != null) inputHeight.Text = getSuitaleDecimalforTextBox(currentHeight);
+            if (inputWidth != null) inputWidth.Text = currentWidth.ToString();
+            if (inputHeight != null) inputHeight.Text = currentHeight.ToString();
             if (RawPhotoWidth != null) RawPhotoWidth.Text = model.RawWidth;
             if (RawPhotoHeight != null) RawPhotoHeight.Text = model.RawHeight;
 
@@ -810,6 +810,7 @@ namespace RALNERA
         /// </summary>
         private void CalculateAdaptiveParameters()
         {
+            updateLastCurrentValue();
             double heightPx = currentHeight;
             if (currentUnitIndex == 1)
             {
@@ -838,7 +839,8 @@ namespace RALNERA
 
         /// <summary>
         /// Rounds to a whole number with no decimals, so 25.99 shows as '26'; the size boxes are
-        /// filled through this everywhere except reset, which writes the integer defaults directly.
+        /// filled through this everywhere except reset, which writes the integer defaults directly,
+        /// and loading, which shows the stored values unrounded.
         /// </summary>
         private string getSuitaleDecimalforTextBox(double value)
         {
@@ -1167,6 +1169,7 @@ namespace RALNERA
         /// </summary>
         private void BtnAddLayer_Click(object sender, RoutedEventArgs e)
         {
+            updateLastCurrentValue();
             double canvasW = currentWidth;
             double canvasH = currentHeight;
             if (currentUnitIndex == 1)
