@@ -373,6 +373,7 @@ namespace RALNERA
             string oldPhotoPath = student.studentState && File.Exists(student.photoPath)
                 ? student.photoPath
                 : null;
+            string oldPhotoMd5 = crypto.getFileMd5Hash(oldPhotoPath);
             string photoAdress = fo.getPictureAdress(student, crypto);
             if (!SaveGuideStudentPhoto(currentIndex, photoAdress))
             {
@@ -382,7 +383,7 @@ namespace RALNERA
 
             student.studentState = true;
             student.photoPath = photoAdress;
-            updatePhotoShow(student, photoAdress, oldPhotoPath);
+            updatePhotoShow(student, photoAdress, oldPhotoMd5);
             MarkCurrentDataChanged();
             SetGuideAutomationState("Ready:GuidePhotoTaken;Student=" + student.studentName);
         }

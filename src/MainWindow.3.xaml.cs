@@ -588,11 +588,12 @@ namespace RALNERA
         {
             if (student != null)
             {
-                // The old path is read before the new photo is written, and only when a file
-                // exists there, so the sync step can hash it; a first photo gives null.
+                // The old photo is hashed before the new one is written, since the capture may
+                // overwrite it at the same path; a first photo gives an empty hash.
                 string oldPhotoPath = student.studentState && File.Exists(student.photoPath)
                     ? student.photoPath
                     : null;
+                string oldPhotoMd5 = crypto.getFileMd5Hash(oldPhotoPath);
                 try
                 {
                     // The target path is derived from the student and crypto; when
@@ -602,7 +603,7 @@ namespace RALNERA
                     {
                         student.studentState = true;
                         student.photoPath = photoAdress;
-                        updatePhotoShow(student, photoAdress, oldPhotoPath);
+                        updatePhotoShow(student, photoAdress, oldPhotoMd5);
                         MarkCurrentDataChanged();
                     }
                 }
@@ -612,7 +613,7 @@ namespace RALNERA
                 }
             }
         }
-        private void updatePhotoShow(Student updatedStudent, string photoAdress, string oldPhotoPath = null)
+        private void updatePhotoShow(Student updatedStudent, string photoAdress, string oldPhotoMd5 = "")
         {
             currentPhotoedStudent = updatedStudent;
             // Resetting the counter and load flag makes showImage load this photo on its next
@@ -657,15 +658,9 @@ namespace RALNERA
                             return;
                         }
 
-                        // A first photo sends an empty hash; otherwise the MD5 of the file at
-                        // oldPhotoPath is read when the task runs and sent with the push.
-                        string oldMd5 = "";
-                        if (oldPhotoPath != null && File.Exists(oldPhotoPath))
-                        {
-                            oldMd5 = crypto.getFileMd5Hash(oldPhotoPath);
-                        }
-
-                        await currentSync.PushStudentPhoto(studentToSync, oldMd5);
+                        // A first photo sends an empty hash; otherwise the MD5 the caller took of the
+                        // old photo before it was overwritten is sent with the push.
+                        await currentSync.PushStudentPhoto(studentToSync, oldPhotoMd5 ?? "");
                     }
                     catch (Exception ex)
                     {
@@ -1089,6 +1084,7 @@ namespace RALNERA
                 return;
             }
 
+#if DEBUG
             if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control &&
                 (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift &&
                 e.Key == Key.P)
@@ -1097,6 +1093,7 @@ namespace RALNERA
                 e.Handled = true;
                 return;
             }
+#endif
 
             if (!CanUseHomeListShortcuts())
             {

@@ -484,14 +484,15 @@ namespace RALNERA
                 Rectangle rec = new Rectangle(x, y, w, h);
                 Bitmap bmpCut = image.Clone(rec, image.PixelFormat);
                 string saveFileName = fo.getPictureAdress(student, crypto);
-                // 先记下旧照片路径，交给 updatePhotoShow 处理
+                // 先记下旧照片的 MD5，交给 updatePhotoShow 处理
                 string previousPhotoPath = (student.studentState && File.Exists(student.photoPath))
                                             ? student.photoPath
                                             : null;
+                string previousPhotoMd5 = crypto.getFileMd5Hash(previousPhotoPath);
                 // The crop is written to disk before updatePhotoShow, which receives the new file
                 // name.
                 fo.savePicture(saveFileName, bmpCut);
-                updatePhotoShow(student, saveFileName, previousPhotoPath);
+                updatePhotoShow(student, saveFileName, previousPhotoMd5);
 
                 // 标记当前数据已修改
                 MarkCurrentDataChanged();
