@@ -291,7 +291,7 @@ namespace RALNERA
             Loading.Visibility = Visibility.Visible;
             Crypto tempCrypto = new Crypto();
 
-            await Task.Run(async () =>
+            Task deleteTask = Task.Run(async () =>
             {
                 // A failure to clear the cloud project is swallowed, so the local photo deletion
                 // and the reset still go ahead.
@@ -322,6 +322,14 @@ namespace RALNERA
                     }
                 }
             });
+            try
+            {
+                await deleteTask;
+            }
+            catch
+            {
+                // The failure is raised again once the window has been reset below.
+            }
 
             // The preview is reset without checking any paths, because every photo in the project
             // has just been deleted.
@@ -357,6 +365,7 @@ namespace RALNERA
             PopulateClassComboBox();
             RefreshListView();
             MarkCurrentDataChanged();
+            await deleteTask;
             MsgBox.Show("当前项目全部学生和照片已删除。", "完成", MessageBoxButton.OK, MessageBoxImage.Asterisk);
         }
 
