@@ -492,6 +492,8 @@ namespace RALNERA
                 // The crop is written to disk before updatePhotoShow, which receives the new file
                 // name.
                 fo.savePicture(saveFileName, bmpCut);
+                bmpCut.Dispose();
+                image.Dispose();
                 updatePhotoShow(student, saveFileName, previousPhotoMd5);
 
                 // 标记当前数据已修改
