@@ -146,6 +146,8 @@ namespace RALNERA
         /// ScheduleCurrentSessionSnapshotSave does nothing.
         /// </summary>
         private DispatcherTimer _sessionSnapshotTimer = null;
+        private readonly object _sessionSnapshotWriteLock = new object();
+        private int _sessionSnapshotGeneration = 0;
         private bool _autoSyncTickRunning = false;
         /// <summary>
         /// Set to true after the first guard report, so the invalid-data diagnostic is sent at most
@@ -700,7 +702,8 @@ namespace RALNERA
         /// <summary>
         /// The snapshot path is read before the config entry is blanked, since it is needed for
         /// deletion afterwards. The file is deleted only when asked and the path is not blank, and
-        /// deletion errors are swallowed; the metadata is cleared either way.
+        /// deletion errors are swallowed; the metadata is cleared either way. A debounced write
+        /// that has not started yet is dropped, so it cannot bring the deleted file back.
         /// </summary>
         private void ClearSessionRecoveryMetadata(bool deleteSnapshotFile)
         {
@@ -721,9 +724,13 @@ namespace RALNERA
 
             try
             {
-                if (File.Exists(snapshotPath))
+                lock (_sessionSnapshotWriteLock)
                 {
-                    File.Delete(snapshotPath);
+                    System.Threading.Interlocked.Increment(ref _sessionSnapshotGeneration);
+                    if (File.Exists(snapshotPath))
+                    {
+                        File.Delete(snapshotPath);
+                    }
                 }
             }
             catch
@@ -762,6 +769,7 @@ namespace RALNERA
         private bool PersistCurrentSessionSnapshot(bool forceDuringImportRecovery = false)
         {
             _sessionSnapshotTimer?.Stop();
+            System.Threading.Interlocked.Increment(ref _sessionSnapshotGeneration);
             if (_isImportRecoveryBusy && !forceDuringImportRecovery)
             {
                 return false;
@@ -779,7 +787,11 @@ namespace RALNERA
             }
 
             DoExcel snapshotDoExcel = new DoExcel();
-            bool success = snapshotDoExcel.SaveCurrentSessionSnapshot(students, projectID);
+            bool success;
+            lock (_sessionSnapshotWriteLock)
+            {
+                success = snapshotDoExcel.SaveCurrentSessionSnapshot(students, projectID);
+            }
             if (!success)
             {
                 return false;
@@ -807,7 +819,12 @@ namespace RALNERA
             }
 
             DoExcel snapshotDoExcel = new DoExcel();
-            bool success = snapshotDoExcel.SaveCurrentSessionSnapshot(students, projectID);
+            System.Threading.Interlocked.Increment(ref _sessionSnapshotGeneration);
+            bool success;
+            lock (_sessionSnapshotWriteLock)
+            {
+                success = snapshotDoExcel.SaveCurrentSessionSnapshot(students, projectID);
+            }
             if (!success)
             {
                 return;
@@ -836,12 +853,17 @@ namespace RALNERA
                 if (students == null || students.Count == 0) return;
                 var snapshot = students.ToList();
                 var pid = projectID;
+                int generation = System.Threading.Interlocked.Increment(ref _sessionSnapshotGeneration);
                 Task.Run(() =>
                 {
                     try
                     {
-                        var d = new DoExcel();
-                        d.SaveCurrentSessionSnapshot(new System.Collections.ObjectModel.ObservableCollection<Student>(snapshot), pid);
+                        lock (_sessionSnapshotWriteLock)
+                        {
+                            if (generation != System.Threading.Volatile.Read(ref _sessionSnapshotGeneration)) return;
+                            var d = new DoExcel();
+                            d.SaveCurrentSessionSnapshot(new System.Collections.ObjectModel.ObservableCollection<Student>(snapshot), pid);
+                        }
                     }
                     catch { }
                 });
@@ -937,6 +959,7 @@ namespace RALNERA
             AdQrcode.Visibility = Visibility.Visible;
             studentListView.Visibility = Visibility.Hidden;
             _sessionSnapshotTimer?.Stop();
+            System.Threading.Interlocked.Increment(ref _sessionSnapshotGeneration);
 
             // A new empty collection is created and bound to the list view, so the view no longer
             // shows the old students.
