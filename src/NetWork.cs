@@ -415,6 +415,7 @@ namespace RALNERA
             Random rd = new Random();
             int rd2 = rd.Next(100, 999);
             string tmpPath = fileAdress + rd2;
+            while (File.Exists(tmpPath)) tmpPath = fileAdress + rd.Next(100, 999);
             if (File.Exists(fileAdress)) File.Copy(fileAdress, tmpPath, true);                      
             result = tmpPath;
 
@@ -422,6 +423,7 @@ namespace RALNERA
             var webClient = new WebClient();
             webClient.Headers[HttpRequestHeader.Authorization] = "Basic " + auth;
             webClient.UploadFileCompleted += new UploadFileCompletedEventHandler(UploadFileCallback);
+            webClient.UploadFileCompleted += (s, e) => { try { if (File.Exists(result)) File.Delete(result); } catch { } };
             webClient.UploadFileAsync(new Uri(uploadtUrl), result);
         }
 
@@ -434,7 +436,7 @@ namespace RALNERA
             try
             {
                 string tmpPath = Encoding.UTF8.GetString(e.Result);
-                if (tmpPath.Length > 10)
+                if (tmpPath.Length >= 39)
                 {
                     tmpPath = tmpPath.Substring(0, 39);
                     string targetPath = filePath + tmpPath;
