@@ -993,6 +993,7 @@ namespace RALNERA
             await Task.Delay(100);
 
             // 后台线程：上传订单信息 + 发送邮件
+            Exception backgroundError = null;
             await Task.Run(() =>
             {
                 // Runs on a thread-pool thread and reads only orderData and net, not controls; a
@@ -1017,14 +1018,19 @@ namespace RALNERA
                 }
                 catch (Exception ex)
                 {
-                    // Any exception ends the background work with a console message; the success
-                    // panel below is still shown.
+                    // Any exception ends the background work with a console message and is kept
+                    // so the user is told after the overlay closes.
                     Console.WriteLine("后台任务异常：" + ex.Message);
+                    backgroundError = ex;
                 }
             });
 
             // 提交流程结束后关闭等待层
             HideSubmittingOverlay();
+            if (backgroundError != null)
+            {
+                MsgBox.Show("支付已成功，但订单提交出现异常，请记下订单号并联系客服：" + orderData.OrderNo, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             // pay is released only now, after CreateOrderData has read it.
             CleanupPaymentResources();
 
