@@ -71,6 +71,8 @@ namespace RALNERA {
         /// </summary>
         private volatile bool isDisposed;
         private string lastQrErrorMessage = "";
+        private readonly object payNoLock = new object();
+        private volatile int resetGeneration;
 
         /// <summary>
         /// 初始化生成二维码对象
@@ -129,7 +131,9 @@ namespace RALNERA {
                     e.Result = paymentResponse; // 返回包含 qr_code URL 和 order_no 的整个响应对象
                     // Adding the order changes the count, which stops a poll loop that is already
                     // running.
-                    allPayNo.Add(paymentResponse.order_no);
+                    lock (payNoLock) {
+                        allPayNo.Add(paymentResponse.order_no);
+                    }
                     break;
                 }
 
@@ -232,16 +236,21 @@ namespace RALNERA {
             string payResult = "";
             // Snapshot of the order count; a new order or a reset ends this loop.
             int nums = allPayNo.Count;
+            int generation = resetGeneration;
             while (this.isContinueQueryPayResult) {
-                if (isDisposed || nums != allPayNo.Count) {
+                if (isDisposed || generation != resetGeneration || nums != allPayNo.Count) {
                     break; //增加或改变了新的订单号停止执行
                 }
                 else {
-                    for (int i = 0; i < allPayNo.Count; i++) {
+                    string[] orders;
+                    lock (payNoLock) {
+                        orders = allPayNo.ToArray();
+                    }
+                    for (int i = 0; i < orders.Length; i++) {
                         // Reset before each check, so the result stays empty unless this round
                         // finds a paid order.
                         e.Result = "";
-                        payResult = network.queryPayResult(allPayNo[i]);
+                        payResult = network.queryPayResult(orders[i]);
                         if (payResult == "success") {
                             // Example: with payType 2, a paid order yields "PPsuccess" and its
                             // number is stored in paySucessNo. A payType outside 0 to 2 leaves the
@@ -254,9 +263,11 @@ namespace RALNERA {
                             }
                             else if (payType == 2) {//生成文档排版购买
                                 e.Result = "PP" + payResult;
-                                paySucessNo = allPayNo[i];//生成包含订单号的图片
+                                paySucessNo = orders[i];//生成包含订单号的图片
                             }
-                            isContinueQueryPayResult = false;
+                            if (generation == resetGeneration) {
+                                isContinueQueryPayResult = false;
+                            }
 
                             break;
                         }
@@ -341,6 +352,7 @@ namespace RALNERA {
 
         public void StopAndReset() {
             isDisposed = true;
+            resetGeneration++;
             isContinueQueryPayResult = false;
 
             if (times != null) {
@@ -378,7 +390,9 @@ namespace RALNERA {
 
             // Clearing the list changes its count, which also ends a poll loop still running; the
             // failure count and pending order are reset with it.
-            allPayNo.Clear();
+            lock (payNoLock) {
+                allPayNo.Clear();
+            }
             paySucessNo = "";
             failedTimes = 0;
             paperPhoto = null;
