@@ -53,10 +53,10 @@ namespace RALNERA
             // 4. 【场景 B】仅有新备份 -> 拉来续命
             if (File.Exists(targetBakPath))
             {
-                // TryCopy hides failures, so the main path is returned even if the copy did not
+                // TryCopy hides failures, so the backup path is returned if the copy did not
                 // happen.
                 TryCopy(targetBakPath, targetMainPath);
-                return targetMainPath;
+                return File.Exists(targetMainPath) ? targetMainPath : targetBakPath;
             }
 
             // 5. 【场景 C】去找旧家底 (开始寻宝之旅)
@@ -152,9 +152,9 @@ namespace RALNERA
             }
             catch
             {
-                // On any exception from the move or the copy, the source path is returned instead
-                // of the new main path.
-                return sourcePath;
+                // On any exception from the move or the copy, the path where the file now lies
+                // is returned.
+                return File.Exists(sourcePath) ? sourcePath : destMainPath;
             }
         }
 
