@@ -68,6 +68,7 @@ namespace RALNERA
                 {
                     _className = value;
                     OnPropertyChanged("className");
+                    RefreshDisplayNames();
                 }
             }
         }
@@ -136,6 +137,7 @@ namespace RALNERA
                 {
                     _schoolID = value;
                     OnPropertyChanged("schoolID");
+                    RefreshDisplayNames();
                 }
             }
         }
@@ -152,6 +154,7 @@ namespace RALNERA
                 {
                     _classID = value;
                     OnPropertyChanged("classID");
+                    RefreshDisplayNames();
                 }
             }
         }
