@@ -76,7 +76,7 @@ namespace RALNERA
         private readonly Crypto _crypto = new Crypto();
         private readonly FileOperate _fo = new FileOperate();
         /// <summary>
-        /// MarkQueueDirty sets this flag and AutoSaveLoop clears it after a save. It is volatile
+        /// MarkQueueDirty sets this flag and AutoSaveLoop clears it before a save. It is volatile
         /// because different threads write and read it.
         /// </summary>
         private volatile bool _isQueueDirty = false;
@@ -668,6 +668,16 @@ namespace RALNERA
                         // Details are posted directly, after the status was read and before any
                         // photo job is queued.
                         var batchResult = await NetworkService.PostJsonAsync("sync_save_info_batch.php", listToSend);
+                        if (!batchResult.Success)
+                        {
+                            Log("× 名单同步失败，已加入队列: " + batchResult.Message);
+                            EnqueueJob(new SyncJob
+                            {
+                                Type = JobType.BatchPushInfo,
+                                BatchPayload = listToSend,
+                                LogMessage = $"缓存名单 ({listToSend.Count}人)"
+                            });
+                        }
                         if (IsStopped) return;
 
                         // 2. 处理同步状态
@@ -835,23 +845,31 @@ namespace RALNERA
         /// <summary>
         /// Clears the cached conflict choice on every call, even when the worker is already
         /// running, so the next conflict asks again. A new token source is created only when no
-        /// worker is active.
+        /// worker is active or the active one was stopped.
         /// </summary>
         public void Start()
         {
             _cachedResolution = null;
 
-            if (_workerTask != null && !_workerTask.IsCompleted)
+            if (_workerTask != null && !_workerTask.IsCompleted && !IsStopped)
             {
                 return;
             }
 
+            var previousWorker = _workerTask;
             _cts = new CancellationTokenSource();
+            var token = _cts.Token;
+            if (_autoSaveTask == null || _autoSaveTask.IsCompleted)
+            {
+                _autoSaveTask = Task.Run(async () => await AutoSaveLoop());
+            }
             _workerTask = Task.Run(async () =>
             {
                 try
                 {
-                    await ProcessLoop(_cts.Token);
+                    // A worker still finishing its last job after Stop is awaited first.
+                    if (previousWorker != null) await Task.WhenAny(previousWorker);
+                    await ProcessLoop(token);
                 }
                 catch (OperationCanceledException)
                 {
@@ -872,7 +890,7 @@ namespace RALNERA
 
         /// <summary>
         /// Waits at most two seconds for the worker, then saves the queue whether or not it has
-        /// finished. The autosave loop keeps running.
+        /// finished. The autosave loop ends at its next tick, and Start runs it again.
         /// </summary>
         public void Stop()
         {
@@ -1566,7 +1584,7 @@ namespace RALNERA
         }
 
         /// <summary>
-        /// Runs as long as the process does, saving at most once every five seconds and only when
+        /// Runs until Stop, saving at most once every five seconds and only when
         /// the queue changed.
         /// </summary>
         private async Task AutoSaveLoop()
@@ -1574,10 +1592,11 @@ namespace RALNERA
             while (true)
             {
                 await Task.Delay(5000);
+                if (IsStopped) break;
                 if (_isQueueDirty)
                 {
-                    SaveQueueToDisk();
                     _isQueueDirty = false;
+                    SaveQueueToDisk();
                 }
             }
         }
