@@ -112,7 +112,7 @@ namespace RALNERA
             client.DownloadProgressChanged += downloadProgressChanged;
             try
             {
-                client.DownloadFileAsync(new Uri(new NetWork().appAdress), appName);
+                client.DownloadFileAsync(new Uri(new NetWork().appAdress), AppDomain.CurrentDomain.BaseDirectory + appName);
             }
             catch (WebException e)// 下载失败,保留源文件
             {
@@ -197,16 +197,20 @@ namespace RALNERA
         private void downloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             this.Close();
-            if(!e.Cancelled && e.Error == null)
+            if(!e.Cancelled && e.Error != null)
+            {
+                MsgBox.Show(e.Error.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else if(!e.Cancelled && e.Error == null)
             {
                 try
                 {
                     Process.Start(AppDomain.CurrentDomain.BaseDirectory + "UPDATE.exe"); //启动升级程序
                     Process.GetCurrentProcess().Kill();
                 }
-                catch
+                catch (Exception ex)
                 {
-
+                    MsgBox.Show(ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
             }
         }
