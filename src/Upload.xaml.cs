@@ -71,6 +71,7 @@ namespace RALNERA
                     {
                         progressBar.Dispatcher.Invoke(new Action<DependencyProperty, object>(progressBar.SetValue), System.Windows.Threading.DispatcherPriority.Background, System.Windows.Controls.Primitives.RangeBase.ValueProperty, (((double)(i + 1) / count) * 100));//此UI线程收到请求与上述后台线程完全独立，丝毫不影响界面响应                
                         progressBarState.Text = (((double)(i + 1) / count) * 100).ToString("#0.0") + "%";
+                        errTimes = 0;
                     }
                 }
             }
