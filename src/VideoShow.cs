@@ -1118,12 +1118,12 @@ namespace RALNERA
             // A manual choice turns off the automatic start-up pick of the second camera for later
             // inits. Checks are refreshed first, so the clicked item appears checked only once the
             // new source is applied. The init call is not awaited: the click returns at once, and
-            // the semaphore serialises overlapping switches. Clicking the current camera starts
-            // nothing.
+            // the semaphore serialises overlapping switches. Clicking the camera that is already
+            // running starts nothing.
             isInitVideoSource = false;
             int index = Array.IndexOf(menuItemVideoSource, (MenuItem)sender);
             RefreshSignalMenuChecks();
-            if (index >= 0 && index != currentDeviceIndex)
+            if (index >= 0 && (index != currentDeviceIndex || !HasAppliedSignalSource()))
             {
                 _pendingDeviceIndex = index;
                 InitUsbCameraAsync(true, index);
@@ -1217,7 +1217,12 @@ namespace RALNERA
 
             try
             {
-                var cameraInfos = CameraHelper.GetCameraList() ?? new List<CameraInfo>();
+                var cameraInfos = await Task.Run(() =>
+                {
+                    var list = RunStaWithTimeout(() => CameraHelper.GetCameraList(), Timeout.Infinite, out _, out Exception? listError);
+                    if (listError != null) throw listError;
+                    return list;
+                }) ?? new List<CameraInfo>();
                 foreach (var info in cameraInfos)
                 {
                     if (info == null)
@@ -1276,7 +1281,12 @@ namespace RALNERA
                     {
                         // A failed resolution query is noted but does not stop the attempt. The
                         // camera is still opened with whatever size is already chosen.
-                        supportedSizes = CameraHelper.GetSupportResolutions(camera.DeviceIndex);
+                        supportedSizes = await Task.Run(() =>
+                        {
+                            var sizes = RunStaWithTimeout(() => CameraHelper.GetSupportResolutions(camera.DeviceIndex), Timeout.Infinite, out _, out Exception? sizeError);
+                            if (sizeError != null) throw sizeError;
+                            return sizes;
+                        });
                     }
                     catch (Exception ex)
                     {
@@ -1359,10 +1369,12 @@ namespace RALNERA
             try
             {
                 // Snapshot of the state on entry, used to reopen the previous camera if a menu
-                // switch fails. previousResolution is whatever _userSelectedResolution holds at
-                // this point.
+                // switch fails. previousResolution is the size the running source delivers, or
+                // whatever _userSelectedResolution holds at this point when none is known.
                 int previousDeviceIndex = currentDeviceIndex;
-                Size? previousResolution = _userSelectedResolution;
+                Size? previousResolution = _frameSource?.CurrentFrameSize is { } runningSize
+                    ? new Size(runningSize.Width, runningSize.Height)
+                    : _userSelectedResolution;
                 bool previousApplied = _frameSource != null && _frameSource.IsOpened;
 
                 if (requestedDeviceIndex.HasValue && requestedDeviceIndex.Value != previousDeviceIndex)
@@ -1406,6 +1418,11 @@ namespace RALNERA
                         ErrorMessage = "摄像头初始化超时。"
                     };
                     AppendCameraLog($"摄像头初始化超时: deviceIndex={requestedDeviceIndex ?? currentDeviceIndex}");
+                    _ = initTask.ContinueWith(t =>
+                    {
+                        var lateSource = t.Result.FrameSource;
+                        if (lateSource != null) _ = lateSource.DisposeSafelyAsync();
+                    }, TaskContinuationOptions.OnlyOnRanToCompletion);
                 }
 
                 // 失败回退：尝试恢复上一个设备/分辨率
@@ -1434,6 +1451,11 @@ namespace RALNERA
                     else
                     {
                         AppendCameraLog($"恢复上一个信号源超时: deviceIndex={previousDeviceIndex}");
+                        _ = restoreTask.ContinueWith(t =>
+                        {
+                            var lateSource = t.Result.FrameSource;
+                            if (lateSource != null) _ = lateSource.DisposeSafelyAsync();
+                        }, TaskContinuationOptions.OnlyOnRanToCompletion);
                     }
                 }
 
