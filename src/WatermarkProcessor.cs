@@ -407,6 +407,7 @@ namespace RALNERA
             }
 
             // Pixel units make FontSize match image pixels whatever the bitmap's DPI.
+            using (fontFamily)
             using (Font font = new Font(fontFamily, (float)layer.FontSize, wpfStyle, GraphicsUnit.Pixel))
             {
                 // 2. 准备颜色
