@@ -10,18 +10,6 @@ using FlashCap;
 
 namespace RALNERA
 {
-    internal struct DrawingSize
-    {
-        public int Width;
-        public int Height;
-
-        public DrawingSize(int w, int h)
-        {
-            Width = w;
-            Height = h;
-        }
-    }
-
     /// <summary>
     /// FlashCap.Source：基于 FlashCap 的摄像头帧源。
     /// 使用事件驱动模型：FlashCap 在自己的采集线程上推送帧数据，
@@ -36,7 +24,7 @@ namespace RALNERA
     internal sealed class FlashCapCameraSource : ICameraFrameSource, IDisposable
     {
         private FlashCap.CaptureDevice _device;
-        private DrawingSize? _currentFrameSize;
+        private Size? _currentFrameSize;
         private byte[] _latestBgrData;
         private int _latestWidth;
         private int _latestHeight;
@@ -46,7 +34,7 @@ namespace RALNERA
 
         public bool IsOpened => !_disposed && _device != null;
 
-        public DrawingSize? CurrentFrameSize => _currentFrameSize;
+        public Size? CurrentFrameSize => _currentFrameSize;
 
         // ── Factory ───────────────────────────────────────────────────────────
 
@@ -61,7 +49,7 @@ namespace RALNERA
         /// <exception cref="InvalidOperationException">设备无可用分辨率。</exception>
         public static async Task<FlashCapCameraSource> OpenAsync(
             string baseDeviceName,
-            DrawingSize? targetSize)
+            Size? targetSize)
         {
             var allDevices = new FlashCap.CaptureDevices();
             var descriptors = allDevices.EnumerateDescriptors().ToList();
@@ -120,7 +108,7 @@ namespace RALNERA
             // ── 构建 source 对象 ──────────────────────────────────────────
 
             var source = new FlashCapCameraSource();
-            source._currentFrameSize = new DrawingSize(chosen.Width, chosen.Height);
+            source._currentFrameSize = new Size(chosen.Width, chosen.Height);
 
             // 打开 CaptureDevice — PixelBufferArrivedDelegate 在 FlashCap 内部线程运行，
             // 不阻塞调用方。

@@ -9,7 +9,7 @@ namespace RALNERA
     internal interface ICameraFrameSource : IDisposable
     {
         bool IsOpened { get; }
-        DrawingSize? CurrentFrameSize { get; }
+        System.Drawing.Size? CurrentFrameSize { get; }
         bool TryReadFrame(byte[] dstBuffer, int timeoutMs, out int width, out int height);
         Task DisposeSafelyAsync();
     }

@@ -680,15 +680,13 @@ namespace RALNERA
         {
             try
             {
-                var source = await FlashCapCameraSource.OpenAsync(camera.Name,
-                    preferredSize.HasValue ? new DrawingSize(preferredSize.Value.Width, preferredSize.Value.Height) : null);
+                var source = await FlashCapCameraSource.OpenAsync(camera.Name, preferredSize);
                 if (source == null || !source.IsOpened)
                 {
                     return (false, null!, $"打开失败: name={camera.Name}", null);
                 }
 
-                var size = source.CurrentFrameSize;
-                Size? actual = size.HasValue ? new Size(size.Value.Width, size.Value.Height) : null;
+                Size? actual = source.CurrentFrameSize;
                 return (true, source, $"FlashCap OK: name={camera.Name}, size={actual?.Width}x{actual?.Height}",
                     actual);
             }
@@ -1372,9 +1370,7 @@ namespace RALNERA
                 // switch fails. previousResolution is the size the running source delivers, or
                 // whatever _userSelectedResolution holds at this point when none is known.
                 int previousDeviceIndex = currentDeviceIndex;
-                Size? previousResolution = _frameSource?.CurrentFrameSize is { } runningSize
-                    ? new Size(runningSize.Width, runningSize.Height)
-                    : _userSelectedResolution;
+                Size? previousResolution = _frameSource?.CurrentFrameSize ?? _userSelectedResolution;
                 bool previousApplied = _frameSource != null && _frameSource.IsOpened;
 
                 if (requestedDeviceIndex.HasValue && requestedDeviceIndex.Value != previousDeviceIndex)
