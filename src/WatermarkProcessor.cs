@@ -388,10 +388,9 @@ namespace RALNERA
             if (string.IsNullOrEmpty(layer.Text)) return;
 
             // 1. 准备字体
-            FontStyle wpfStyle = FontStyle.Regular;
-            // Despite the variable name, this is a GDI+ FontStyle built from the layer's flags.
-            if (layer.IsBold) wpfStyle |= FontStyle.Bold;
-            if (layer.IsItalic) wpfStyle |= FontStyle.Italic;
+            FontStyle fontStyle = FontStyle.Regular;
+            if (layer.IsBold) fontStyle |= FontStyle.Bold;
+            if (layer.IsItalic) fontStyle |= FontStyle.Italic;
 
             // 安全获取 FontFamily
             System.Drawing.FontFamily fontFamily;
@@ -408,7 +407,7 @@ namespace RALNERA
 
             // Pixel units make FontSize match image pixels whatever the bitmap's DPI.
             using (fontFamily)
-            using (Font font = new Font(fontFamily, (float)layer.FontSize, wpfStyle, GraphicsUnit.Pixel))
+            using (Font font = new Font(fontFamily, (float)layer.FontSize, fontStyle, GraphicsUnit.Pixel))
             {
                 // 2. 准备颜色
                 // 正确转换 WPF Hex "#FFFFFF" 为 GDI+ Color
@@ -472,7 +471,7 @@ namespace RALNERA
                     {
                         // FontSize is passed as the em size in world units, matching the
                         // pixel-sized font used for measuring.
-                        path.AddString(layer.Text, fontFamily, (int)wpfStyle, (float)layer.FontSize, new PointF(textX, textY), StringFormat.GenericDefault);
+                        path.AddString(layer.Text, fontFamily, (int)fontStyle, (float)layer.FontSize, new PointF(textX, textY), StringFormat.GenericDefault);
 
                         // 描边颜色
                         System.Drawing.Color strokeC = System.Drawing.ColorTranslator.FromHtml(layer.StrokeColorHex);
