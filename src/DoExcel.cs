@@ -191,7 +191,7 @@ namespace RALNERA
         private static IWorkbook CreateStudentWorkbook(ObservableCollection<Student> students, string projectId, bool protectUuidColumn = false)
         {
             ObservableCollection<Student> sourceStudents = students ?? new ObservableCollection<Student>();
-            IWorkbook workbook = createXlsWorkbook ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook();
+            IWorkbook workbook = createXlsWorkbook ? new HSSFWorkbook() : new XSSFWorkbook();
             createXlsWorkbook = false;
             // A null projectId falls back to a fixed default sheet name; any other value is used
             // as given.

@@ -388,14 +388,11 @@ namespace RALNERA
 
             try
             {
-                byte[] res;
-                res = client.UploadFile(new Uri(uploadUrl), fileAdress);
-                Encoding.UTF8.GetString(res);
+                client.UploadFile(new Uri(uploadUrl), fileAdress);
                 return true;
             }
-            catch (Exception ex1)
+            catch
             {
-                string msg = ex1.Message;
                 return false;
             }
         }
