@@ -57,6 +57,11 @@ namespace RALNERA
         public bool isCopyFileCancel = false;
         private bool isPhotoCopyFailed = false;
         /// <summary>
+        /// Set on the worker when a spreadsheet or the check-sheet PDF could not be written;
+        /// showDoworkResult then tells the user.
+        /// </summary>
+        private bool isInfoFileFailed = false;
+        /// <summary>
         /// Default value; the full constructor replaces it with the suffix from FileOperate, and it
         /// is only used when building fallback file names.
         /// </summary>
@@ -125,6 +130,10 @@ namespace RALNERA
             // that stopped on an error is completed without a pass, so the caller asks for a retry.
             this.Close();
             window.isPhotoCopyCompleted = !isCopyFileCancel;
+            if (isInfoFileFailed && !isCopyFileCancel)
+            {
+                MsgBox.Show("照片已导出，但学生信息表或确认表等文件生成失败，请退出360后重新导出！", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
         private void onCancelUpload(object sender, RoutedEventArgs e)
         {
@@ -223,8 +232,8 @@ namespace RALNERA
             // lacks a photo.
             if (window.students.Count - window.getHavePhotoedNumber(window.getStudents()) > 0)
             {
-                // Each output has its own empty catch, so a failure in one spreadsheet or in the
-                // PDF does not stop the others.
+                // Each output has its own catch, which only notes the failure for the end of the
+                // export, so a failure in one spreadsheet or in the PDF does not stop the others.
                 try
                 {
                     HSSFWorkbook noPhotoStudentWorkBook = excelOutput.exportNoPhotoedStudents(window.students);
@@ -234,6 +243,7 @@ namespace RALNERA
                     }
                 }
                 catch {
+                    isInfoFileFailed = true;
                 }
             }
 
@@ -249,6 +259,7 @@ namespace RALNERA
             }
             catch
             {
+                isInfoFileFailed = true;
             }
 
             try
@@ -257,7 +268,7 @@ namespace RALNERA
                 string workBookAdress = excelAdress + "\\1. 照片信息确认表_" + timeSymble + ".pdf";
                 PDF pdf = new PDF();
                 // The PDF is built from the same copied list and expected count as the photo loop.
-                pdf.creatPdf(this, workBookAdress, students, allStuDentsNumber, fo, crypto, imageOutput);
+                if (!pdf.creatPdf(this, workBookAdress, students, allStuDentsNumber, fo, crypto, imageOutput)) isInfoFileFailed = true;
 
                 //复制照片打印指南pdf
                 string photoPrintGuidePdfAdress = System.AppDomain.CurrentDomain.BaseDirectory + "\\洗照片说明.pdf";
@@ -273,6 +284,7 @@ namespace RALNERA
 
             catch
             {
+                isInfoFileFailed = true;
             }
 
             // isPass360 becomes true only when every expected photo was exported; a single skipped

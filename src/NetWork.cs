@@ -20,7 +20,7 @@ namespace RALNERA
         private string auth;
 
         // 全局默认AI大数据服务器地址。
-        private const string DefaultAiServerAddress = "http://ai.photo-service.example/pc";
+        private const string DefaultAiServerAddress = "https://ai.photo-service.example/pc";
 
         private string aiServerAddress = DefaultAiServerAddress;
 

@@ -35,10 +35,10 @@ namespace RALNERA
         /// Lists the students the photo loop exports (a photo on disk and inside the output
         /// scope). After each one it reports done * 100 / expectedCount, which can pass 100 when
         /// more photos are on disk than ImageOutput counted; CopyFile ignores those values. A
-        /// cancel returns before the file is saved. Failures are logged and leave no file, so the
-        /// caller's later steps still run.
+        /// cancel returns before the file is saved. Failures are logged, leave no file and return
+        /// false, so the caller can tell the user while its later steps still run.
         /// </summary>
-        public void creatPdf(CopyFile copyFile, string pdfPath, List<Student> students, int expectedCount, FileOperate fo, Crypto crypto, ImageOutput imageOutput)
+        public bool creatPdf(CopyFile copyFile, string pdfPath, List<Student> students, int expectedCount, FileOperate fo, Crypto crypto, ImageOutput imageOutput)
         {
             try
             {
@@ -83,13 +83,14 @@ namespace RALNERA
                         if (copyFile.isCopyFileCancel)
                         {
                             gfx.Dispose();
-                            return;
+                            return true;
                         }
                     }
 
                     gfx.Dispose();
                     document.Save(pdfPath);
                 }
+                return true;
             }
             catch (Exception ex)
             {
@@ -98,6 +99,7 @@ namespace RALNERA
                     "ExportPdf_Exception",
                     "导出照片时生成照片信息确认表发生未预期异常。",
                     ex);
+                return false;
             }
         }
 
